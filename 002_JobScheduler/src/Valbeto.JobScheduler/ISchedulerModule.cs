@@ -1,0 +1,7 @@
+namespace Valbeto.JobScheduler
+{
+	public interface ISchedulerModule
+	{
+		void Init(ServiceEvents schedulerApplication);
+	}
+}

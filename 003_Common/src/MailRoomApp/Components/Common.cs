@@ -1,0 +1,12 @@
+using System.Security.Principal;
+
+namespace Valbeto.MailGateway.Common.Components
+{
+	public abstract class MailApplication
+	{
+		protected MailApplication()
+		{
+		}
+	}
+
+}
