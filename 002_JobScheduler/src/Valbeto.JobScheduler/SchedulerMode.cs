@@ -5,7 +5,7 @@ namespace Valbeto.JobScheduler
 	/// <summary>
 	/// Specificates the application mode for execution.
 	/// </summary>
-	[Obsolete("This enumeration is no longer used and will be removed in a later version.", true)]
+	[Obsolete("This enumeration is no longer used and will be removed in a later version.")]
 	public enum SchedulerMode
 	{
 		/// <summary>

@@ -3,7 +3,6 @@ using System;
 using Quartz;
 using Quartz.Impl;
 using Quartz.Impl.AdoJobStore;
-using Quartz.Job;
 using Common.Logging;
 using Valbeto.JobScheduler.Configuration;
 using HttpServer;
@@ -116,7 +115,7 @@ namespace Valbeto.JobScheduler.Hosting
 
 				if (config.StatusService.Enabled)
 				{
-					scheduler.AddJobListener(new JobStatusListener());
+					scheduler.AddGlobalJobListener(new JobStatusListener());
 				}
 
 				if (config.Mode == SchedulerMode.Server)
