@@ -1,0 +1,1 @@
+<%@ WebService Language="C#" Class="Valbeto.MailGateway.Common.MailRoom.MailDrop, Valbeto.MailGateway.Common" %>
