@@ -27,6 +27,10 @@ namespace Valbeto.Common
 				{
 					types = error.Types.Where(t => t != null).ToArray();
 				}
+				catch (Exception)
+				{
+					continue;
+				}
 
 				foreach (Type candidate in types)
 				{
