@@ -53,9 +53,7 @@ namespace Valbeto.MailGateway.Common.Queue
 
 					foreach (object candidate in new TypeFinder().FindType(typeof(IMailQueueModule)))
 					{
-						IMailQueueModule module = (IMailQueueModule)candidate;
-						module.Init(app, null);
-						app.modules.Add(module);
+						((IMailQueueModule)candidate).Init(app, null);
 					}
 
 					instance = app;
@@ -120,7 +118,6 @@ namespace Valbeto.MailGateway.Common.Queue
 		#endregion
 
 		private System.ComponentModel.EventHandlerList Events = new System.ComponentModel.EventHandlerList();
-		private System.Collections.Generic.List<IMailQueueModule> modules = new System.Collections.Generic.List<IMailQueueModule>();
 		private static object EventEnqueueMessage = new object();
 		private static object EventDequeueMessage = new object();
 		private static object EventFailMessage = new object();
