@@ -20,6 +20,8 @@ namespace Quartz
 
 		DateTime ScheduleJob(JobDetail jobDetail, Trigger trigger);
 
+		void AddJob(JobDetail jobDetail, bool replace);
+
 		DateTime? RescheduleJob(string triggerName, string groupName, Trigger newTrigger);
 
 		JobDetail GetJobDetail(string jobName, string groupName);
@@ -155,6 +157,17 @@ namespace Quartz
 				Monitor.PulseAll(this._lock);
 
 				return trigger.NextFireTimeUtc.Value;
+			}
+		}
+
+		public void AddJob(JobDetail jobDetail, bool replace)
+		{
+			lock (this._lock)
+			{
+				if (!replace && this._jobs.ContainsKey(Key(jobDetail.Name, jobDetail.Group)))
+					throw new ArgumentException("A job with this name and group already exists.", "jobDetail");
+
+				this._jobs[Key(jobDetail.Name, jobDetail.Group)] = jobDetail;
 			}
 		}
 

@@ -157,14 +157,18 @@ namespace Backend.Tests
 		}
 
 		[Fact]
-		public void AnUnknownJobListenerTypeStopsTheStart()
+		public void AnUnknownJobListenerTypeStopsTheStartAndAFailedStartCanBeRetried()
 		{
 			JobsConfigurationSection section = XmlJobsSection.Parse("<jobs><cron><jobstore type=\"Quartz.Simpl.RAMJobStore, Quartz\" /><jobListeners><add type=\"Backend.Tests.NoSuchListener, Backend.Tests\" /></jobListeners></cron></jobs>");
 			SectionCronApplication application = new SectionCronApplication(section.Cron);
 			try
 			{
-				NullReferenceException error = Assert.Throws<NullReferenceException>(() => new RuntimeHost(new RuntimeConfiguration(application)).Start());
+				RuntimeHost host = new RuntimeHost(new RuntimeConfiguration(application));
+				NullReferenceException error = Assert.Throws<NullReferenceException>(() => host.Start());
 				Assert.Contains("Unable to load job listener of type 'Backend.Tests.NoSuchListener", error.Message);
+
+				// the failed start leaves the host stopped: a later start tries again
+				Assert.Throws<NullReferenceException>(() => host.Start());
 			}
 			finally
 			{

@@ -108,6 +108,7 @@ namespace Valbeto.JobScheduler.Hosting
 				{
 					(trigger as CronTrigger).CronExpressionString = task.Schedule;
 
+					scheduler.AddJob(jobDetail, true);
 					scheduler.RescheduleJob(trigger.Name, "tasks", trigger);
 
 					Log.Info(String.Format("Updating job: {0}. Re-scheduling this job with the following schedule: {1}", jobDetail.Name, (trigger as CronTrigger).CronExpressionString));

@@ -68,14 +68,23 @@ namespace Valbeto.JobScheduler.Hosting
 				_state = ExecutionState.Starting;
 			}
 
-			if (timeout == TimeSpan.Zero)
-				StartPrivate();
-			else
+			try
 			{
-				var startTask = new Task(() => StartPrivate());
-				startTask.Start();
-				if (!startTask.Wait(timeout))
-					throw new TimeoutException(string.Format("A timeout has expired in '{0}'.  The application or its plugins failed to start in a timely matter.", _application.GetType().AssemblyQualifiedName));
+				if (timeout == TimeSpan.Zero)
+					StartPrivate();
+				else
+				{
+					var startTask = new Task(() => StartPrivate());
+					startTask.Start();
+					if (!startTask.Wait(timeout))
+						throw new TimeoutException(string.Format("A timeout has expired in '{0}'.  The application or its plugins failed to start in a timely matter.", _application.GetType().AssemblyQualifiedName));
+				}
+			}
+			catch
+			{
+				lock (_syncObj)
+					_state = ExecutionState.Stopped;
+				throw;
 			}
 
 			lock (_syncObj)
@@ -112,14 +121,23 @@ namespace Valbeto.JobScheduler.Hosting
 				_state = ExecutionState.Stopping;
 			}
 
-			if (timeout == TimeSpan.Zero)
-				StopPrivate();
-			else
+			try
 			{
-				var stopTask = new Task(() => StopPrivate());
-				stopTask.Start();
-				if (!stopTask.Wait(timeout))
-					throw new TimeoutException(string.Format("A timeout has expired in '{0}'.  The application or its plugins failed to stop in a timely matter.", _application.GetType().AssemblyQualifiedName));
+				if (timeout == TimeSpan.Zero)
+					StopPrivate();
+				else
+				{
+					var stopTask = new Task(() => StopPrivate());
+					stopTask.Start();
+					if (!stopTask.Wait(timeout))
+						throw new TimeoutException(string.Format("A timeout has expired in '{0}'.  The application or its plugins failed to stop in a timely matter.", _application.GetType().AssemblyQualifiedName));
+				}
+			}
+			catch
+			{
+				lock (_syncObj)
+					_state = ExecutionState.Started;
+				throw;
 			}
 
 			lock (_syncObj)
