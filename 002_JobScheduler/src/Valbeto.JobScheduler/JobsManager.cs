@@ -46,9 +46,9 @@ namespace Valbeto.JobScheduler
 					for (int i = 0; i < apps.Length; i++)
 					{
 						var config = new RuntimeConfiguration(apps[i]);
-						var client = new RuntimeHost(config);
-						client.Start();
-						_hosts.Add(client);
+						var host = new RuntimeHost(config);
+						host.Start();
+						_hosts.Add(host);
 					}
 
 					_cronScheduler = ((CronJobsApplication)apps[0]).Scheduler;

@@ -22,7 +22,7 @@ namespace Valbeto.MailGateway.Common.MailRoom
 			if (xmlConfiguration != xmlConfig)
 			{
 				xmlConfiguration = xmlConfig;
-				confgure();
+				configure();
 			}
 		}
 		private MailRoomApplication()
@@ -35,13 +35,13 @@ namespace Valbeto.MailGateway.Common.MailRoom
 		/// <returns>Returns our Singleton instance to MailRoomApplication.</returns>
         public static MailRoomApplication Instance()
         {
-            return CacheService.Get(cacheKey, Valbeto.Caching.CacheScope.All) as MailRoomApplication ?? confgure();
+            return CacheService.Get(cacheKey, Valbeto.Caching.CacheScope.All) as MailRoomApplication ?? configure();
         }
 
 		/// <summary>
 		/// This is used by the web service to prep us for each request.
 		/// </summary>
-		internal static MailRoomApplication confgure()
+		internal static MailRoomApplication configure()
 		{
 			lock (sync)
 			{
@@ -229,12 +229,12 @@ namespace Valbeto.MailGateway.Common.MailRoom
 			add { Events.AddHandler(EventHandleAddressListRequest, value); }
 			remove { Events.RemoveHandler(EventHandleAddressListRequest, value); }
 		}
-		internal void ExecuteHandleAddressListRequest(ref System.Net.Mail.MailAddressCollection adresses, ref ProcessingResult result, ObjectState state)
+		internal void ExecuteHandleAddressListRequest(ref System.Net.Mail.MailAddressCollection addresses, ref ProcessingResult result, ObjectState state)
 		{
 			AddressListEventHandler ev = Events[EventHandleAddressListRequest] as AddressListEventHandler;
 			if (ev != null)
 			{
-				ev(ref adresses, ref result, new MGEventArgs(state));
+				ev(ref addresses, ref result, new MGEventArgs(state));
 			}
 		}
 
