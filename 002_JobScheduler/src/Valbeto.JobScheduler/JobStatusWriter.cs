@@ -54,8 +54,8 @@ namespace Valbeto.JobScheduler
 			string messageBody = (RenderJson ? BuildJsonReport() : BuildHtmlReport());
 			byte[] messageBodyData = Encoding.UTF8.GetBytes(messageBody);
 			long messageTicks = DateTime.Now.Ticks;
-			var hashU = new SHA512Managed();
-			byte[] messageHash = hashU.ComputeHash(Encoding.UTF8.GetBytes(_sharedKey + messageBody + messageTicks));
+			var sha512 = new SHA512Managed();
+			byte[] messageHash = sha512.ComputeHash(Encoding.UTF8.GetBytes(_sharedKey + messageBody + messageTicks));
 			response.Add(new StringHeader("Hash", Convert.ToBase64String(messageHash)));
 			response.Add(new StringHeader("Ticks", messageTicks.ToString()));
 			response.Connection.Type = ConnectionType.Close;
@@ -66,8 +66,8 @@ namespace Valbeto.JobScheduler
 			string messageHash = (request.Headers["Hash"] as StringHeader).Value;
 			long messageTicks = long.Parse((request.Headers["Ticks"] as StringHeader).Value);
 
-			var hashU = new SHA512Managed();
-			byte[] computedHash = hashU.ComputeHash(Encoding.UTF8.GetBytes(_sharedKey + messageTicks));
+			var sha512 = new SHA512Managed();
+			byte[] computedHash = sha512.ComputeHash(Encoding.UTF8.GetBytes(_sharedKey + messageTicks));
 			string computedHashString = Convert.ToBase64String(computedHash);
 
 			if (messageHash.Equals(computedHashString) == false)
@@ -84,7 +84,6 @@ namespace Valbeto.JobScheduler
 
 			foreach (string jobName in _scheduler.GetJobNames("tasks"))
 			{
-				var jobDetail = _scheduler.GetJobDetail(jobName, "tasks");
 				var trigger = _scheduler.GetTrigger(jobName, "tasks");
 				var status = JobStatus.GetJobStatus(jobName);
 
@@ -118,7 +117,6 @@ namespace Valbeto.JobScheduler
 			var builder = new StringBuilder("<html><head><title>Job Status</title><body><h1>Job Status</h1><ul>");
 			foreach (string jobName in _scheduler.GetJobNames("tasks"))
 			{
-				var job = _scheduler.GetJobDetail(jobName, "tasks");
 				var trigger = _scheduler.GetTrigger(jobName, "tasks");
 				var status = JobStatus.GetJobStatus(jobName);
 

@@ -207,8 +207,7 @@ namespace Valbeto.JobScheduler.Hosting
 				{
 					try
 					{
-						object obj = Activator.CreateInstance(Type.GetType(listener.Type));
-						ITriggerListener triggerListener = obj as ITriggerListener;
+						ITriggerListener triggerListener = Activator.CreateInstance(Type.GetType(listener.Type)) as ITriggerListener;
 
 						if (triggerListener != null)
 						{
