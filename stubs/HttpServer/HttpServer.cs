@@ -1,7 +1,5 @@
 // Stand-in for the small C# web server library (assembly HttpServer) that Valbeto.JobScheduler calls,
 // which no registry here serves: only the members its callers use, on System.Net.HttpListener.
-// Starting a listener on an endpoint that an earlier listener of this process holds closes the earlier
-// one: JobsApplication never stops its listener, so a host that restarts JobsManager gets the new report.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -65,8 +63,6 @@ namespace HttpServer
 
 	public class HttpListener
 	{
-		private static readonly Dictionary<string, System.Net.HttpListener> _started = new Dictionary<string, System.Net.HttpListener>();
-
 		private readonly string _prefix;
 		private System.Net.HttpListener _listener;
 
@@ -86,19 +82,15 @@ namespace HttpServer
 
 		public void Start(int backlog)
 		{
-			lock (_started)
-			{
-				System.Net.HttpListener earlier;
-				if (_started.TryGetValue(this._prefix, out earlier))
-					earlier.Close();
-
-				this._listener = new System.Net.HttpListener();
-				this._listener.Prefixes.Add(this._prefix);
-				this._listener.Start();
-				_started[this._prefix] = this._listener;
-			}
-
+			this._listener = new System.Net.HttpListener();
+			this._listener.Prefixes.Add(this._prefix);
+			this._listener.Start();
 			this._listener.BeginGetContext(this.OnContext, this._listener);
+		}
+
+		public void Stop()
+		{
+			this._listener.Close();
 		}
 
 		private void OnContext(IAsyncResult result)

@@ -41,6 +41,7 @@ namespace Backend.Tests
 			JobsManager.Stop();
 			Assert.Null(JobsManager.GetScheduler());
 			Assert.Null(JobsManager.GetDynamicScheduler());
+			Assert.Equal(WebExceptionStatus.ConnectFailure, Assert.Throws<WebException>(() => RequestStatus("test-key", DateTime.Now.Ticks)).Status);
 			int runs = CronJob.Runs;
 			System.Threading.Thread.Sleep(1500);
 			Assert.Equal(runs, CronJob.Runs);
@@ -89,6 +90,7 @@ namespace Backend.Tests
 					OneTimeJob.Data.Clear();
 
 				Assert.Null(application.Scheduler);
+				Assert.NotEqual(host.Id, new RuntimeHost(new RuntimeConfiguration(application)).Id);
 				JobsManager.Schedule<OneTimeJob>(new Dictionary<string, string> { { "data", "client" } });
 
 				System.Threading.Thread.Sleep(1500);
@@ -114,6 +116,24 @@ namespace Backend.Tests
 			Assert.DoesNotContain("\"lastExecutionDuration\" : \"--\"", body);
 			Assert.Contains("\"currentlyExecutingJobs\"", body);
 			Assert.Equal(Hash("test-key" + body + response.Headers["Ticks"]), response.Headers["Hash"]);
+		}
+
+		[Fact]
+		public void TheStatusOfAJobThatThrowsSaysItErrored()
+		{
+			JobsConfigurationSection section = XmlJobsSection.Parse("<jobs><cron><jobstore type=\"Quartz.Simpl.RAMJobStore, Quartz\" /><statusService enabled=\"true\" localOnly=\"true\" />" +
+				"<jobs><job schedule=\"* * * * * ?\" type=\"Backend.Tests.FailingJob, Backend.Tests\" /></jobs></cron></jobs>");
+			RuntimeHost host = new RuntimeHost(new RuntimeConfiguration(new SectionCronApplication(section.Cron)));
+			host.Start();
+			try
+			{
+				Assert.True(Wait.Until(() => JobStatus.GetJobStatus("Backend.Tests.FailingJob, Backend.Tests") != null));
+				Assert.True(JobStatus.GetJobStatus("Backend.Tests.FailingJob, Backend.Tests").LastExecutionErrored);
+			}
+			finally
+			{
+				host.Stop();
+			}
 		}
 
 		[Fact]

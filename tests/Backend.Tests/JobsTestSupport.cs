@@ -33,6 +33,14 @@ namespace Backend.Tests
 		}
 	}
 
+	public class FailingJob : IJob
+	{
+		public void Execute(JobExecutionContext context)
+		{
+			throw new InvalidOperationException("failed");
+		}
+	}
+
 	public class OneTimeJob : IJob
 	{
 		public static readonly List<string> Data = new List<string>();

@@ -52,7 +52,7 @@ namespace Valbeto.JobScheduler
 
 		#region Internal Methods
 
-		internal static void UpdateJobStatus(JobExecutionContext context)
+		internal static void UpdateJobStatus(JobExecutionContext context, JobExecutionException jobException)
 		{
 			JobStatus status;
 
@@ -72,7 +72,7 @@ namespace Valbeto.JobScheduler
 					}
 
 					status.LastExecutionDuration = context.JobRunTime;
-					status.LastExecutionErrored = false;
+					status.LastExecutionErrored = (jobException != null);
 				}
 			}
 		}

@@ -41,7 +41,7 @@ namespace Valbeto.JobScheduler
 		}
 		public void JobWasExecuted(JobExecutionContext context, JobExecutionException jobException)
 		{
-			JobStatus.UpdateJobStatus(context);
+			JobStatus.UpdateJobStatus(context, jobException);
 		}
 
 		#endregion

@@ -21,6 +21,7 @@ namespace Valbeto.JobScheduler.Hosting
 		private readonly ServiceEvents _events;
 		private readonly ILog _log;
 		private ISchedulerFactory _factory;
+		private HttpServer.HttpListener _listener;
 
 		#region Properties
 
@@ -148,6 +149,7 @@ namespace Valbeto.JobScheduler.Hosting
 							listener.RequestReceived += writer.OnRequest;
 
 							listener.Start(5);
+							_listener = listener;
 
 							Log.Info(String.Format("HttpListener started at http://{0}:{1}", address, config.StatusService.Port.ToString()));
 						}
@@ -173,6 +175,12 @@ namespace Valbeto.JobScheduler.Hosting
 
 				if (config.Mode == SchedulerMode.Server)
 					this.OnStoppedScheduler(config, scheduler);
+
+				if (_listener != null)
+				{
+					_listener.Stop();
+					_listener = null;
+				}
 			}
 		}
 

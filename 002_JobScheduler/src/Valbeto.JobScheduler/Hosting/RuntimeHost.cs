@@ -11,7 +11,7 @@ namespace Valbeto.JobScheduler.Hosting
 		private readonly object _syncObj;
 		private readonly RuntimeApplication _application;
 		private readonly string _applicationName;
-		private readonly Guid _id = Guid.Empty;
+		private readonly Guid _id = Guid.NewGuid();
 		private ExecutionState _state = ExecutionState.Stopped;
 
 		/// <summary> 
@@ -23,7 +23,7 @@ namespace Valbeto.JobScheduler.Hosting
 			if (config == null)
 				throw new ArgumentNullException("config");
 			if (config.Application == null)
-				throw new ArgumentNullException("Application instance was not set.", "config");
+				throw new ArgumentNullException("config", "Application instance was not set.");
 
 			_syncObj = new object();
 			_application = config.Application;
