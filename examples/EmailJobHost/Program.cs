@@ -48,7 +48,7 @@ namespace EmailJobHost
 
 		protected override void LogSuccessfulRun(int totalSent, int totalFailed)
 		{
-			Console.WriteLine("Email job run: {0} emails handled, {1} failed", totalSent, totalFailed);
+			Console.WriteLine("Email job run: {0} emails sent, {1} failed", totalSent, totalFailed);
 		}
 
 		protected override void LogException(Exception exception)

@@ -1,6 +1,8 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using System.Net.Mail;
+using System.Threading;
 using System.Xml;
 using Valbeto.Common;
 using Valbeto.MailGateway.Common;
@@ -96,6 +98,31 @@ namespace Backend.Tests
 		}
 
 		[Fact]
+		public void ConcurrentFirstRequestsShareOneApplication()
+		{
+			AppDomain domain = AppDomain.CreateDomain("first requests", null, AppDomain.CurrentDomain.SetupInformation);
+			try
+			{
+				domain.DoCallBack(RaceForTheFirstInstance);
+				Assert.Equal(1, domain.GetData("instances"));
+			}
+			finally
+			{
+				AppDomain.Unload(domain);
+			}
+		}
+
+		private static void RaceForTheFirstInstance()
+		{
+			MailRoomApplication[] apps = new MailRoomApplication[8];
+			Barrier barrier = new Barrier(apps.Length);
+			Thread[] threads = Enumerable.Range(0, apps.Length).Select(i => new Thread(() => { barrier.SignalAndWait(); apps[i] = MailRoomApplication.Instance(); })).ToArray();
+			Array.ForEach(threads, t => t.Start());
+			Array.ForEach(threads, t => t.Join());
+			AppDomain.CurrentDomain.SetData("instances", apps.Distinct().Count());
+		}
+
+		[Fact]
 		public void RemoveAndClearLetANameBeAddedAgain()
 		{
 			const string add = "<add name=\"a\" type=\"Backend.Tests.TestMailRoomModule, Backend.Tests\" />";
@@ -154,6 +181,7 @@ namespace Backend.Tests
 			job.Execute(Task("FailedEmailRetryCount=\"1\" FailedEmailRetryInterval=\"0\""));
 			Assert.Empty(EmailQueueProvider.Instance().DequeueEmail(10, 22));
 			Assert.Equal(2, job.Failed);
+			Assert.Equal(0, job.Sent);
 			Assert.Contains("fail Retry", TestMailQueueModule.Events);
 
 			job.Settings.QueueMailboxID = 23;

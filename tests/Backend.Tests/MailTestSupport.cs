@@ -79,7 +79,7 @@ namespace Backend.Tests
 
 		protected override void LogSuccessfulRun(int totalSent, int totalFailed)
 		{
-			this.Sent += totalSent - totalFailed;
+			this.Sent += totalSent;
 			this.Failed += totalFailed;
 		}
 

@@ -116,7 +116,7 @@ namespace Valbeto.MailGateway.Common.Components
             }
             if (messagesSent > 0 || failedEmailIds.Count > 0)
             {
-                LogSuccessfulRun(messagesSent, failedEmailIds.Count);
+                LogSuccessfulRun(sentEmailIds.Count, failedEmailIds.Count);
             }
         }
     }

@@ -35,7 +35,10 @@ namespace Valbeto.MailGateway.Common.MailRoom
 		/// <returns>Returns our Singleton instance to MailRoomApplication.</returns>
         public static MailRoomApplication Instance()
         {
-            return CacheService.Get(cacheKey, Valbeto.Caching.CacheScope.All) as MailRoomApplication ?? configure();
+            lock (sync)
+            {
+                return CacheService.Get(cacheKey, Valbeto.Caching.CacheScope.All) as MailRoomApplication ?? configure();
+            }
         }
 
 		/// <summary>
